@@ -1,0 +1,78 @@
+using CommonManagedRes;
+using PluginCommon.UI;
+using PluginCommon.Utils;
+using WPFCommonViewModel;
+using WPFCommonViewModel.Command;
+
+namespace GoogleDrive
+{
+    /// <summary>
+    /// One view model serves both the options dialog and the upload prompt. promptForFileName picks
+    /// the button text, the title and whether the name field shows.
+    /// </summary>
+    internal sealed class DriveUploadSettingsVm : UploadSettingsVm
+    {
+        private string _uploadFolderId;
+        private RelayCommand _okCommand;
+        private RelayCommand _cancelCommand;
+
+        public DriveUploadSettingsVm(bool promptForFileName, string fileName) : base(promptForFileName ? PluginResources.ButtonTextUpload : PluginResources.ButtonTextOk)
+        {
+            var preferences = PreferencesManager.Preferences;
+            FileName = fileName;
+
+            WindowTitle = promptForFileName ? PluginResources.GoogleDrive_UPLOADING_WINDOW_TITLE : PluginResources.GoogleDrive_UPLOAD_SETTINGS_OPTIONS_FORM_TITLE;
+            ShowFileNamePrompt = promptForFileName;
+            PromptForSettings = preferences.PromptForSettings;
+            // Holds the stored id until the background lookup replaces it.
+            _uploadFolderId = PreferencesManager.Preferences.UploadFolderId ?? "0";
+            FolderName = PluginResources.LoadingFolders;
+
+            // The folder lookup makes Drive requests, so it runs through AsyncHelper instead of
+            // blocking the constructor. FolderName shows the loading text until it finishes.
+            AsyncHelper.Invoke(CreateTechSmithFolder);
+        }
+
+        private void CreateTechSmithFolder()
+        {
+            var isFolderCreated = DriveFileManager.CreateAndSelectTechSmithFolder();
+            if (isFolderCreated)
+            {
+                FolderName = GoogleDriveOutput.TechSmithFolderName;
+                _uploadFolderId = PreferencesManager.Preferences.UploadFolderId;
+            }
+            else
+            {
+                FolderName = PluginResources.GoogleDrive_ROOT_FOLDER_NAME;
+                // "0" pairs with the root folder name shown above when no TechSmith folder could
+                // be selected.
+                _uploadFolderId = "0";
+            }
+            // Set on both paths, so the dialog leaves its loading state even when the folder could
+            // not be created.
+            DoneLoadingFolders = true;
+        }
+
+        protected override RelayCommand OkCommand => _okCommand ?? (_okCommand = new RelayCommand(OnOkCommand));
+        protected override RelayCommand CancelCommand => _cancelCommand ?? (_cancelCommand = new RelayCommand(OnCancelCommand));
+
+        /// <summary>
+        /// Only OK writes the file name and prompt setting. Cancel closes without writing them.
+        /// </summary>
+        private void OnOkCommand()
+        {
+            var preferences = PreferencesManager.Preferences;
+            preferences.UploadFolderId = _uploadFolderId;
+            preferences.FileName = FileName;
+            preferences.PromptForSettings = PromptForSettings;
+            PreferencesManager.Write();
+
+            RequestCloseDialog(PluginDialogResult.OK);
+        }
+
+        private void OnCancelCommand()
+        {
+            RequestCloseDialog(PluginDialogResult.Cancel);
+        }
+    }
+}
