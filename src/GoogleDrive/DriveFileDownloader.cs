@@ -16,7 +16,6 @@ using OutputWebUtils;
 using GoogleDrive.Properties;
 using GoogleDrive.Windows;
 using TechSmith.ExtensibilityFramework.Plugins.Import;
-using TechSmith.WPF;
 
 namespace GoogleDrive
 {

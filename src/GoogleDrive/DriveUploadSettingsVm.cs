@@ -1,6 +1,6 @@
-using CommonManagedRes;
-using PluginCommon.UI;
-using PluginCommon.Utils;
+using PluginResources = GoogleDrive.Properties.Resources;
+using OutputCommon.UI;
+using OutputUtils;
 using WPFCommonViewModel;
 using WPFCommonViewModel.Command;
 
@@ -16,17 +16,17 @@ namespace GoogleDrive
         private RelayCommand _okCommand;
         private RelayCommand _cancelCommand;
 
-        public DriveUploadSettingsVm(bool promptForFileName, string fileName) : base(promptForFileName ? PluginResources.ButtonTextUpload : PluginResources.ButtonTextOk)
+        public DriveUploadSettingsVm(bool promptForFileName, string fileName) : base(promptForFileName ? PluginResources.BUTTON_TEXT_UPLOAD : PluginResources.BUTTON_TEXT_OK)
         {
             var preferences = PreferencesManager.Preferences;
             FileName = fileName;
 
-            WindowTitle = promptForFileName ? PluginResources.GoogleDrive_UPLOADING_WINDOW_TITLE : PluginResources.GoogleDrive_UPLOAD_SETTINGS_OPTIONS_FORM_TITLE;
+            WindowTitle = promptForFileName ? PluginResources.UPLOADING_WINDOW_TITLE : PluginResources.UPLOAD_SETTINGS_OPTIONS_FORM_TITLE;
             ShowFileNamePrompt = promptForFileName;
             PromptForSettings = preferences.PromptForSettings;
             // Holds the stored id until the background lookup replaces it.
             _uploadFolderId = PreferencesManager.Preferences.UploadFolderId ?? "0";
-            FolderName = PluginResources.LoadingFolders;
+            FolderName = PluginResources.LOADING_FOLDERS_TEMP_STRING;
 
             // The folder lookup makes Drive requests, so it runs through AsyncHelper instead of
             // blocking the constructor. FolderName shows the loading text until it finishes.
@@ -43,7 +43,7 @@ namespace GoogleDrive
             }
             else
             {
-                FolderName = PluginResources.GoogleDrive_ROOT_FOLDER_NAME;
+                FolderName = PluginResources.ROOT_FOLDER_NAME;
                 // "0" pairs with the root folder name shown above when no TechSmith folder could
                 // be selected.
                 _uploadFolderId = "0";
@@ -67,12 +67,12 @@ namespace GoogleDrive
             preferences.PromptForSettings = PromptForSettings;
             PreferencesManager.Write();
 
-            RequestCloseDialog(PluginDialogResult.OK);
+            RequestCloseDialog(PluginDialogResult.FirstButtonPressed);
         }
 
         private void OnCancelCommand()
         {
-            RequestCloseDialog(PluginDialogResult.Cancel);
+            RequestCloseDialog(PluginDialogResult.SecondButtonPressed);
         }
     }
 }

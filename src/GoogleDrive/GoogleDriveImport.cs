@@ -21,7 +21,7 @@ namespace GoogleDrive
         {
             // If there is no session, the user is signed in first; a failed or cancelled sign-in
             // ends the import with nothing shown.
-            if (!OAuthHelper.Instance.IsAuthenticated && !GoogleDriveOutput.AccountSignIn(PluginContext.GetParentWindowHwnd(), showErrorMessageBox: true))
+            if (!OAuthHelper.Instance.IsAuthenticated && !GoogleDriveOutput.AccountSignIn(PluginContext.GetParentWindowHwnd(), true, PluginContext.GetProductDisplayName()))
             {
                 return;
             }

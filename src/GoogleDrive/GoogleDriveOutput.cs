@@ -1,7 +1,7 @@
-using CommonManagedRes;
+using PluginResources = GoogleDrive.Properties.Resources;
 using GoogleDrive.Windows;
-using PluginCommon.UI;
-using PluginCommon.Utils;
+using OutputCommon.UI;
+using OutputUtils;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -40,7 +40,7 @@ namespace GoogleDrive
         {
             PreferencesManager.Read();
             // Signs in first when needed. The dialog opens only once sign-in succeeds.
-            if (OAuthHelper.Instance.IsAuthenticated || AccountSignIn(PluginContext.GetParentWindowHwnd(), true))
+            if (OAuthHelper.Instance.IsAuthenticated || AccountSignIn(PluginContext.GetParentWindowHwnd(), true, PluginContext.GetProductDisplayName()))
             {
                 ShowUploadSettingsDialog(false);
             }
@@ -50,10 +50,10 @@ namespace GoogleDrive
         {
             return new List<IOutputMenuItem>
             {
-                new ButtonOutputMenuItem(PluginResources.GoogleDrive_UPLOADING_WINDOW_TITLE, null, MenuItemOutputTiming.OnOutput),
+                new ButtonOutputMenuItem(PluginResources.UPLOADING_WINDOW_TITLE, null, MenuItemOutputTiming.OnOutput),
                 new SeparatorOutputMenuItem(),
-                new ButtonOutputMenuItem(PluginResources.MenuTextAccount, () => { AccountSignIn(PluginContext.GetParentWindowHwnd(), false); }, MenuItemOutputTiming.Always),
-                new ButtonOutputMenuItem(PluginResources.MenuTextOptions, ShowOptions, MenuItemOutputTiming.Always)
+                new ButtonOutputMenuItem(PluginResources.MENU_ITEM_ACCOUNT, () => { AccountSignIn(PluginContext.GetParentWindowHwnd(), false, PluginContext.GetProductDisplayName()); }, MenuItemOutputTiming.Always),
+                new ButtonOutputMenuItem(PluginResources.MENU_ITEM_OPTIONS, ShowOptions, MenuItemOutputTiming.Always)
             };
         }
 
@@ -69,7 +69,7 @@ namespace GoogleDrive
                 return Task.FromResult(false);
 
             var preferences = PreferencesManager.Preferences;
-            if (OAuthHelper.Instance.IsAuthenticated || AccountSignIn(PluginContext.GetParentWindowHwnd(), true))
+            if (OAuthHelper.Instance.IsAuthenticated || AccountSignIn(PluginContext.GetParentWindowHwnd(), true, PluginContext.GetProductDisplayName()))
             {
                 if (!promptlessOutput && preferences.PromptForSettings)
                 {
@@ -103,12 +103,12 @@ namespace GoogleDrive
         /// Shows the account window modally on the UI thread and blocks the caller until it closes.
         /// The result comes from OAuthHelper, not from the window.
         /// </summary>
-        public bool AccountSignIn(nint parentHandle, bool autoclose)
+        public static bool AccountSignIn(nint parentHandle, bool autoclose, string productName)
         {
             // Regardless, we need to show the window, and that must be done from the UI thread
             UIThreadDispatcher.Invoke(() =>
             {
-                AccountWindow accountWindow = new AccountWindow(autoclose, PluginContext.GetProductDisplayName());
+                AccountWindow accountWindow = new AccountWindow(autoclose, productName);
                 new WindowInteropHelper(accountWindow).Owner = parentHandle;
                 accountWindow.ShowDialog();
             });
@@ -131,7 +131,7 @@ namespace GoogleDrive
                 {
                     // Set in Closed, so doUpload is true only for an OK result. ShowDialog blocks,
                     // so the return below sees the final value.
-                    doUpload = _outputDialog.Result == PluginDialogResult.OK;
+                    doUpload = _outputDialog.Result == PluginDialogResult.FirstButtonPressed;
                     // Clearing the field makes HasOpenWindow report false once the dialog has
                     // closed.
                     _outputDialog = null;

@@ -24,13 +24,14 @@ namespace GoogleDrive
         }
 
         /// <summary>
-        /// The plugin exposes a single module, the Drive output.
+        /// The plugin exposes two modules, the Drive output and the Drive import.
         /// </summary>
         protected override IEnumerable<IFeatureModule> CreateModules(string moduleId)
         {
             return new List<IFeatureModule>
             {
-                new GoogleDriveOutput(this, ContextProvider, moduleId)
+                new GoogleDriveOutput(this, ContextProvider, moduleId),
+                new GoogleDriveImport(this, ContextProvider, moduleId)
             };
         }
     }

@@ -3,9 +3,8 @@ using System.Linq;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using GoogleDriveUI;
-using CommonUtilAssembly;
-using GoogleDriveUI.ViewModels;
+using FileSystemUI;
+using FileSystemUI.ViewModels;
 using Google.Apis.Drive.v2.Data;
 using GoogleDrive.Properties;
 using System.Windows.Input;
@@ -44,8 +43,8 @@ namespace GoogleDrive
             // Dynamically generate window based on parameters
             if (_promptForFileName)
             {
-                UploadSettingsWindow.Title = Resources.UPLOADING_WINDOW_TITLE;
-                OkButton.Content = Resources.BUTTON_TEXT_UPLOAD;
+                UploadSettingsWindow.Title = Properties.Resources.UPLOADING_WINDOW_TITLE;
+                OkButton.Content = Properties.Resources.BUTTON_TEXT_UPLOAD;
             }
             else
             {
@@ -56,8 +55,8 @@ namespace GoogleDrive
                 {
                     PromptAgainCheckBox.Height = 0;
                     PromptAgainCheckBox.Margin = new Thickness(0);
-                    UploadSettingsWindow.Title = Resources.UPLOADING_CHOOSE_FOLDER_TITLE;
-                    OkButton.Content = Resources.BUTTON_TEXT_UPLOAD;
+                    UploadSettingsWindow.Title = Properties.Resources.UPLOADING_CHOOSE_FOLDER_TITLE;
+                    OkButton.Content = Properties.Resources.BUTTON_TEXT_UPLOAD;
                 }
                 // Without a file name prompt, the whole name row is collapsed the same way; the
                 // text box keeps its value and is still saved on OK.
@@ -73,7 +72,7 @@ namespace GoogleDrive
             // to show "My Drive" and enable ok/upload button
             if (_uploadFolderId == "0" && !PreferencesManager.Preferences.FirstRun)
             {
-                FileNameLabel.Content = Resources.ROOT_FOLDER_NAME;
+                FileNameLabel.Content = Properties.Resources.ROOT_FOLDER_NAME;
                 OkButton.IsEnabled = true;
                 return;
             }
@@ -100,14 +99,14 @@ namespace GoogleDrive
         private void CreateTechSmithFolder()
         {
             string folderName;
-            if (DriveFileManager.Instance.CreateAndSelectTechSmithFolder())
+            if (DriveFileManager.CreateAndSelectTechSmithFolder())
             {
-                folderName = "Fabrikam";
+                folderName = GoogleDriveOutput.TechSmithFolderName;
                 _uploadFolderId = PreferencesManager.Preferences.UploadFolderId;
             }
             else
             {
-                folderName = Resources.ROOT_FOLDER_NAME;
+                folderName = Properties.Resources.ROOT_FOLDER_NAME;
             }
 
             Dispatcher.Invoke(new Action(() =>
@@ -121,18 +120,18 @@ namespace GoogleDrive
         {
             // The lookup runs on the background thread, and only the result is marshalled back; a
             // null result means the saved folder could not be found.
-            var folder = DriveFileManager.Instance.GetFile(_uploadFolderId);
+            var folder = DriveFileManager.GetFile(_uploadFolderId);
             Dispatcher.Invoke(new Action(() =>
                                   {
                                       if (folder != null)
                                           FileNameLabel.Content = folder.Title;
                                       else
                                       {
-                                          ErrorMessageBox.ShowMessageBox(Resources.ERROR_FORM_TITLE_FOLDER_NOT_FOUND, Resources.ERROR_FOLDER_NOT_FOUND_HEADER, Resources.ERROR_FOLDER_NOT_FOUND_TEXT);
+                                          ErrorMessageBox.ShowMessageBox(Properties.Resources.ERROR_FORM_TITLE_FOLDER_NOT_FOUND, Properties.Resources.ERROR_FOLDER_NOT_FOUND_HEADER, Properties.Resources.ERROR_FOLDER_NOT_FOUND_TEXT);
                                           // Fall back to the root so that pressing OK saves a
                                           // folder id that still exists.
                                           _uploadFolderId = "0";
-                                          FileNameLabel.Content = Resources.ROOT_FOLDER_NAME;
+                                          FileNameLabel.Content = Properties.Resources.ROOT_FOLDER_NAME;
                                       }
                                       OkButton.IsEnabled = true;
                                   }));
@@ -217,19 +216,17 @@ namespace GoogleDrive
 
         private void ShowFolderSelectionDialog()
         {
-            var dialog = new GoogleDriveFileDialog(DriveFileManager.Instance.FolderSelectionManager, PreferencesManager.Preferences.UserEmail, _uploadFolderId)
+            var dialog = new FileSystemFileDialog(DriveFileManager.Instance, PreferencesManager.Preferences.UserEmail, _uploadFolderId, false)
             {
-                Owner = this,
-                FileSelectionMode = SelectionMode.Single,
-                FileDialogMode = GoogleDriveFileDialog.DialogMode.SelectFolder
+                Owner = this
             };
             dialog.ShowDialog();
 
-            if(dialog.Result == GoogleDriveFileDialog.FileDialogResult.Chose)
+            if(dialog.Result == FileSystemFileDialog.FileDialogResult.Chose)
             {
                 // The dialog runs in single-select folder mode, so the first item is taken as the
                 // chosen folder.
-                var folder = dialog.SelectedItems.First() as DriveFolderViewModel;
+                var folder = dialog.ViewModel.SelectedItems.First();
                 FileNameLabel.Content = folder.Name;
                 _uploadFolderId = folder.Id;
             }

@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Resources;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
@@ -79,6 +80,14 @@ namespace OutputUtils
 			// For example, a file created at 14:05:09 on 3 March 2021 becomes
 			// "2021-03-03_14-05-09".
 			return fileInfo.CreationTime.ToString("yyyy'-'MM'-'dd'_'HH'-'mm'-'ss");
+		}
+
+		/// <summary>
+		/// Runs the function on a thread-pool thread and returns its task.
+		/// </summary>
+		public static Task<T> CallOnBackgroundThreadAsync<T>(Func<T> function)
+		{
+			return Task.Run(function);
 		}
 
 		public static string GetProductVersion()

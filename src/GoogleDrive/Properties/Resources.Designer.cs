@@ -494,5 +494,86 @@ namespace GoogleDrive.Properties {
                 return ResourceManager.GetString("UPLOADING_WINDOW_TITLE", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The upload folder could not be found.
+        /// </summary>
+        public static string ERROR_FOLDER_NOT_FOUND_HEADER {
+            get {
+                return ResourceManager.GetString("ERROR_FOLDER_NOT_FOUND_HEADER", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Files will be uploaded to My Drive instead. Choose another folder to change this..
+        /// </summary>
+        public static string ERROR_FOLDER_NOT_FOUND_TEXT {
+            get {
+                return ResourceManager.GetString("ERROR_FOLDER_NOT_FOUND_TEXT", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to These files could not be imported:.
+        /// </summary>
+        public static string ERROR_IMPORT_FAILED_HEADER {
+            get {
+                return ResourceManager.GetString("ERROR_IMPORT_FAILED_HEADER", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Possible reasons:.
+        /// </summary>
+        public static string ERROR_IMPORT_FAILED_REASON_HEADER {
+            get {
+                return ResourceManager.GetString("ERROR_IMPORT_FAILED_REASON_HEADER", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The network connection was lost..
+        /// </summary>
+        public static string ERROR_IMPORT_FAILED_REASON_INTERNET {
+            get {
+                return ResourceManager.GetString("ERROR_IMPORT_FAILED_REASON_INTERNET", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The file is too large or its download limit was reached..
+        /// </summary>
+        public static string ERROR_IMPORT_FAILED_REASON_LIMIT {
+            get {
+                return ResourceManager.GetString("ERROR_IMPORT_FAILED_REASON_LIMIT", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to You do not have permission to download the file..
+        /// </summary>
+        public static string ERROR_IMPORT_FAILED_REASON_PERMISSION {
+            get {
+                return ResourceManager.GetString("ERROR_IMPORT_FAILED_REASON_PERMISSION", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Import Error.
+        /// </summary>
+        public static string ERROR_IMPORT_FORM_TITLE {
+            get {
+                return ResourceManager.GetString("ERROR_IMPORT_FORM_TITLE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Choose a Folder to Upload To.
+        /// </summary>
+        public static string UPLOADING_CHOOSE_FOLDER_TITLE {
+            get {
+                return ResourceManager.GetString("UPLOADING_CHOOSE_FOLDER_TITLE", resourceCulture);
+            }
+        }
     }
 }
