@@ -1,3 +1,4 @@
+using FileSystemUI.ViewModels;
 using Google.Apis.Drive.v2.Data;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,6 +45,18 @@ namespace GoogleDrive
             } while (!string.IsNullOrEmpty(request.PageToken));
 
             return files;
+        }
+
+        /// <summary>
+        /// Lists a folder's subfolders and, when files are wanted, the files that can be imported
+        /// (those given an extension), for the file dialog.
+        /// </summary>
+        public List<SnagitDriveFile> GetFolderEntries(string folderId, bool includeFiles)
+        {
+            return GetDriveFiles($"'{folderId}' in parents")
+                .Select(file => new SnagitDriveFile(file, 0))
+                .Where(entry => entry.Type == FileType.Folder || (includeFiles && entry.Extension != null))
+                .ToList();
         }
 
         /// <summary>
@@ -107,7 +120,7 @@ namespace GoogleDrive
             }
         }
 
-        private static File GetFile(string fileId)
+        internal static File GetFile(string fileId)
         {
             var initializer = OAuthHelper.Instance.GetInitializer();
             var driveService = new Google.Apis.Drive.v2.DriveService(initializer);
