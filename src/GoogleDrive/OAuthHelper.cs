@@ -27,6 +27,8 @@ namespace GoogleDrive
         private static OAuthHelper _instance;
         public static OAuthHelper Instance => _instance ?? (_instance = new OAuthHelper());
 
+        // One listener for the browser's callback: a new sign-in cancels one still waiting.
+        private readonly DefaultBrowserAuthenticator _authenticator = new DefaultBrowserAuthenticator("code=", Resources.SIGNIN_RESPONSE_HTML, Resources.ERROR_RESPONSE_HTML);
         private string _refreshToken;
         private string _accessToken;
         private DateTime _accessTokenExpiresUtc;
@@ -60,15 +62,12 @@ namespace GoogleDrive
         /// </summary>
         public void LoginAsync(Action<bool> completed)
         {
-            var authenticator = new DefaultBrowserAuthenticator("code=", Resources.SIGNIN_RESPONSE_HTML, Resources.ERROR_RESPONSE_HTML);
-            var redirectUrl = authenticator.GetRedirectUrl();
-            var listener = authenticator.SignInAsync(new Uri(GetAuthorizationUrl(redirectUrl)));
+            var redirectUrl = _authenticator.GetRedirectUrl();
+            var listener = _authenticator.SignInAsync(new Uri(GetAuthorizationUrl(redirectUrl)));
             Task.Run(async () =>
             {
                 listener.Join();
-                var signedIn = authenticator.SignInSuccess && await CompleteSignInAsync(authenticator.AuthParams, redirectUrl);
-                authenticator.Dispose();
-                completed?.Invoke(signedIn);
+                completed?.Invoke(_authenticator.SignInSuccess && await CompleteSignInAsync(_authenticator.AuthParams, redirectUrl));
             });
         }
 
