@@ -140,7 +140,7 @@ namespace GoogleDriveServer
             }
             else if (path == "upload/drive/v2/files" && method == "POST")
             {
-                var uploadId = Issue(new HashSet<string>());
+                var uploadId = Issue();
                 _uploads[uploadId] = (JsonConvert.DeserializeObject<File>(Encoding.UTF8.GetString(body)) ?? new File(), new MemoryStream());
                 _uploads[uploadId].Meta.MimeType = _uploads[uploadId].Meta.MimeType ?? request.Headers["X-Upload-Content-Type"];
                 response.AddHeader("Location", Root + "upload/drive/v2/files?uploadType=resumable&upload_id=" + uploadId);
@@ -158,7 +158,7 @@ namespace GoogleDriveServer
             {
                 _files[segments[3]].Shared = true;
                 var permission = JsonConvert.DeserializeObject<Permission>(Encoding.UTF8.GetString(body));
-                permission.Id = permission.Type == "anyone" ? (permission.WithLink == true ? "anyoneWithLink" : "anyone") : Issue(new HashSet<string>());
+                permission.Id = permission.Type == "anyone" ? (permission.WithLink == true ? "anyoneWithLink" : "anyone") : Issue();
                 Reply(response, 200, permission);
             }
             else
@@ -242,7 +242,7 @@ namespace GoogleDriveServer
                 Reply(response, 403, new { error = new { code = 403, message = "The user does not have sufficient permissions." } });
                 return;
             }
-            var id = Issue(new HashSet<string>());
+            var id = Issue();
             meta.Id = id;
             meta.MimeType = meta.MimeType ?? "application/octet-stream";
             meta.Parents = meta.Parents?.Count > 0 ? meta.Parents : new List<ParentReference> { new ParentReference { Id = "root" } };
@@ -286,10 +286,10 @@ namespace GoogleDriveServer
             Reply(response, 308, null);
         }
 
-        private static string Issue(HashSet<string> issued)
+        private static string Issue(HashSet<string> issued = null)
         {
             var value = Guid.NewGuid().ToString("N");
-            issued.Add(value);
+            issued?.Add(value);
             return value;
         }
 
