@@ -66,6 +66,28 @@ namespace GoogleDrive.Tests
             }
         }
 
+        /// <summary>A UI thread's context: posted work runs only when its thread pumps, never while it blocks.</summary>
+        private sealed class BlockedThreadContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object state) { }
+        }
+
+        [Fact]
+        public void ExpiredToken_RenewedWhileTheCallingUiThreadBlocksInTheRequest()
+        {
+            PreferencesManager.Preferences.AccessTokenExpiresUtc = DateTime.UtcNow.AddMinutes(-5);
+            var found = false;
+            var uiThread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedThreadContext());
+                found = DriveFileManager.FolderExists("root");
+            }) { IsBackground = true };
+            uiThread.Start();
+
+            Assert.True(uiThread.Join(30000));
+            Assert.True(found);
+        }
+
         [Fact]
         public void FolderExists_OnlyForAFolderNotInTheTrash()
         {

@@ -186,7 +186,8 @@ namespace GoogleDrive
 
             public async Task InterceptAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             {
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await GetAccessTokenAsync());
+                // Renewed off the caller's context: a request may block the host's UI thread until it ends.
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", await Task.Run(GetAccessTokenAsync).ConfigureAwait(false));
             }
         }
     }
