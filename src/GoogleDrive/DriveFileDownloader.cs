@@ -127,7 +127,8 @@ namespace GoogleDrive
                 double percent = (double)obj.BytesDownloaded * 100 / (double)file.FileSizeAsDouble;
                 if (percent >= 0 && percent <= 100)
                 {
-                    _progressBar.ReportProgress((int)percent);
+                    // Progress comes on a download thread; the bar belongs to the UI thread.
+                    Dispatcher.BeginInvoke(new Action(() => _progressBar.ReportProgress((int)percent)));
                 }
             };
 
