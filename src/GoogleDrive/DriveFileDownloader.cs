@@ -141,9 +141,9 @@ namespace GoogleDrive
                 var downloadResult = await downloader.DownloadAsync(file.DownloadUrl, fileStream, _downloadCanceled.Token);
                 if (downloadResult.Status != DownloadStatus.Completed)
                 {
-                    // The partial file path is still returned, so a failed download can appear in
-                    // both the failure list and the import list.
+                    // No path for a failed download, so it is only in the failure list.
                     _failedFileNames.Add(file.Name);
+                    return null;
                 }
             }
             catch
