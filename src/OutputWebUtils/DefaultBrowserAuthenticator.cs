@@ -62,6 +62,9 @@ namespace OutputWebUtils
         {
             AuthParams = string.Empty;
             CancelSignIn();
+            // Signals left by an earlier sign-in must not end this one.
+            _acceptCallbackCompleteEvent.Reset();
+            _signInFinishedEvent.Reset();
 
             // The old source is disposed only after CancelSignIn has joined the thread that waited
             // on its handle.
