@@ -34,7 +34,11 @@ namespace GoogleDrive
         private DateTime _accessTokenExpiresUtc;
         private string _userEmail;
 
-        private OAuthHelper() { }
+        private OAuthHelper()
+        {
+            // The question asked when a sign-in request keeps failing.
+            WebRequestRetryer.SetErrorText(Resources.ERROR_FORM_TITLE_COMMUNICATING, Resources.ERROR_DRIVE_COMMUNICATION);
+        }
 
         /// <summary>
         /// GOOGLE_API_ROOT, when set, points sign-in and Drive at another server than Google's.
