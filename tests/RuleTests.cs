@@ -64,6 +64,16 @@ namespace GoogleDrive.Tests
                 PreferencesManager.Read();
                 Assert.Equal("0", PreferencesManager.Preferences.UploadFolderId);
             }
+
+            // A failed lookup creates no second folder.
+            using (var drive = TestDrive.StartServer())
+            {
+                TestDrive.SignIn(drive);
+                Assert.True(DriveFileManager.CreateAndSelectTechSmithFolder());
+                drive.DropNextRequestTo = "drive/v2/files";
+                Assert.False(DriveFileManager.CreateAndSelectTechSmithFolder());
+                Assert.Single(TestDrive.Drive().Files.List().Execute().Items, file => file.Title == GoogleDriveOutput.TechSmithFolderName);
+            }
         }
 
         /// <summary>A UI thread's context: posted work runs only when its thread pumps, never while it blocks.</summary>

@@ -38,9 +38,9 @@ namespace GoogleDrive
                 }
                 catch
                 {
-                    // A failed page ends the loop, so the result holds only the pages fetched
-                    // before it, possibly none.
+                    // A failed page throws, so a part of the list is never taken for the whole.
                     request.PageToken = null;
+                    throw;
                 }
             } while (!string.IsNullOrEmpty(request.PageToken));
 
@@ -60,20 +60,29 @@ namespace GoogleDrive
         }
 
         /// <summary>
-        /// Selects the first item in the root titled "TechSmith", or creates such a folder when
-        /// none is found, and stores its id as the upload folder. If creation throws, the id falls
-        /// back to "0" and false is returned.
+        /// Selects the first folder in the root titled "TechSmith", or creates such a folder when
+        /// none is found, and stores its id as the upload folder. If the lookup or the creation
+        /// throws, the id falls back to "0" and false is returned.
         /// </summary>
         public static bool CreateAndSelectTechSmithFolder()
         {
             var preferences = PreferencesManager.Preferences;
 
             // Look for existing TechSmith folder
-            var rootFiles = GetDriveFiles("'root' in parents");
-            var folderId = rootFiles.FirstOrDefault(file => file.Title == "TechSmith")?.Id;
+            List<File> rootFiles;
+            try
+            {
+                rootFiles = GetDriveFiles("'root' in parents");
+            }
+            catch
+            {
+                // A failed lookup creates no folder, so an existing one is not doubled.
+                rootFiles = null;
+            }
+            var folderId = rootFiles?.FirstOrDefault(file => file.Title == "TechSmith" && file.MimeType == "application/vnd.google-apps.folder")?.Id;
 
             // Create new TechSmith folder if one does not exist
-            if (string.IsNullOrEmpty(folderId))
+            if (rootFiles != null && string.IsNullOrEmpty(folderId))
             {
                 try
                 {

@@ -47,6 +47,8 @@ namespace GoogleDriveServer
         public int PageSize { get; set; } = 100;
         /// <summary>When set, inserts are refused as for an account without write access.</summary>
         public bool ReadOnly { get; set; }
+        /// <summary>The path (as "token") of the next request to cut off unanswered, as a network failure would.</summary>
+        public string DropNextRequestTo { get; set; }
 
         public static void Main(string[] args)
         {
@@ -107,6 +109,14 @@ namespace GoogleDriveServer
             var path = request.Url.AbsolutePath.Trim('/');
             var query = request.QueryString;
             var method = request.HttpMethod;
+            if (path == DropNextRequestTo)
+            {
+                DropNextRequestTo = null;
+                // A body is promised, then the connection is cut before any of it comes.
+                response.ContentLength64 = 1;
+                response.Abort();
+                return;
+            }
 
             if (path == "o/oauth2/auth")
             {
