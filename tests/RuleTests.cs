@@ -172,8 +172,16 @@ namespace GoogleDrive.Tests
         }
 
         [Fact]
-        public void AsyncHelper_RunsTenAtOnceAndQueuesTheRest()
+        public void AsyncHelper_RunsTenAtOnceAndQueuesTheRest_AThrowingActionFreesItsSlot()
         {
+            for (var i = 0; i < 10; i++)
+            {
+                AsyncHelper.Invoke(() => throw new InvalidOperationException());
+            }
+            var queuedRan = new ManualResetEventSlim();
+            AsyncHelper.Invoke(queuedRan.Set);
+            Assert.True(queuedRan.Wait(10000));
+
             var gate = new ManualResetEventSlim();
             int running = 0, mostRunning = 0, finished = 0;
             for (var i = 0; i < 25; i++)

@@ -34,10 +34,20 @@ namespace GoogleDrive
             _currentActiveThreads++;
             ThreadPool.QueueUserWorkItem(state =>
             {
-                action();
-                // Runs after the action returns, freeing its slot and starting the next queued
-                // action under the same lock Invoke uses.
-                ActionFinished();
+                try
+                {
+                    action();
+                }
+                catch
+                {
+                    // An action's failure must not escape the pool thread and end the process.
+                }
+                finally
+                {
+                    // Runs after the action returns or throws, freeing its slot and starting the
+                    // next queued action under the same lock Invoke uses.
+                    ActionFinished();
+                }
             });
         }
 
