@@ -93,6 +93,8 @@ namespace GoogleDrive.Tests
             PreferencesManager.Initialize(TestDrive.NewDirectory());
             Assert.False(OAuthHelper.Instance.IsAuthenticated);
 
+            // The code exchange is sent again after a network failure.
+            TestDrive.Server.DropNextRequestTo = "token";
             Assert.True(TestDrive.CompleteSignIn("http://127.0.0.1:8080/"));
             OAuthHelper.Instance.SaveStateToPreferences();
             PreferencesManager.Read();

@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using FileSystemUI.ViewModels;
 using OutputUtils;
+using OutputWebUtils;
 using Xunit;
 using DriveFile = Google.Apis.Drive.v2.Data.File;
 
@@ -208,6 +210,24 @@ namespace GoogleDrive.Tests
             int current;
             while ((current = Volatile.Read(ref target)) < value && Interlocked.CompareExchange(ref target, value, current) != current)
             {
+            }
+        }
+
+        [Fact]
+        public async Task RequestHelper_ARangedDownloadWaitingToRetryLeavesOtherRequestsWhole()
+        {
+            var folderId = UploadNewFile("whole", CancellationToken.None, out _);
+            var file = Assert.Single(DriveFileManager.Instance.GetFolderEntries(folderId, true));
+            using (var requestHelper = new RequestHelper())
+            {
+                requestHelper.AuthenticateRequests(PreferencesManager.Preferences.AccessToken);
+                TestDrive.Server.DropNextRequestTo = "drive/v2/files/" + file.Id;
+                var firstByte = requestHelper.DownloadFileAsync(file.DownloadUrl, 0, 0);
+                await Task.Delay(500);
+
+                var whole = await requestHelper.SendGetRequestResponseMessageAsync(file.DownloadUrl);
+                Assert.Equal(new byte[] { 1, 2, 3 }, await whole.Content.ReadAsByteArrayAsync());
+                Assert.Equal(1, (await firstByte).ReadByte());
             }
         }
 

@@ -27,6 +27,11 @@ namespace OutputWebUtils
 
         public void Dispose()
         {
+            // A second call has nothing left to release.
+            if (_disposed)
+            {
+                return;
+            }
             _disposed = true;
 
             _cancellationTokenSource.Cancel();
@@ -53,9 +58,11 @@ namespace OutputWebUtils
         private void DisposeWhenReady()
         {
             // Waits at most five seconds for running requests before disposing the client under
-            // them.
-            _requestsAllFinishedSignal.WaitOne(5000);
-            _requestsAllFinishedSignal?.Dispose();
+            // them. The signal is kept while one still runs, as it sets the signal when it ends.
+            if (_requestsAllFinishedSignal.WaitOne(5000))
+            {
+                _requestsAllFinishedSignal.Dispose();
+            }
             _cancellationTokenSource?.Dispose();
             _client?.Dispose();
         }
@@ -81,30 +88,32 @@ namespace OutputWebUtils
             _client.DefaultRequestHeaders.Authorization = null;
         }
 
-        private async Task<HttpResponseMessage> DoRequestAsync(Task<HttpResponseMessage> request)
+        private async Task<HttpResponseMessage> DoRequestAsync(Func<Task<HttpResponseMessage>> sendRequest)
         {
-            // Reset before the request is added so a concurrent completion cannot leave the signal
-            // set while this one runs.
-            _requestsAllFinishedSignal.Reset();
+            // Returns null when the request is cancelled or the user declines to retry, so callers
+            // check for null. Each try calls sendRequest, so a failed request is sent again.
+            var request = WebRequestRetryer.DoRequestAsync(sendRequest, _cancellationTokenSource.Token);
+
+            // Reset and set under the lock that adds and removes requests, so a concurrent
+            // completion cannot leave the signal set while this one runs.
             lock (_activeRequestsLock)
             {
+                _requestsAllFinishedSignal.Reset();
                 _activeRequests.Add(request);
             }
 
-            // Returns null when the request is cancelled or the user declines to retry, so callers
-            // check for null.
-            var response = await WebRequestRetryer.DoRequestAsync(request, _cancellationTokenSource.Token);
+            var response = await request;
             
             var hasNoRunningTasks = false;
             lock (_activeRequestsLock)
             {
                 _activeRequests.Remove(request);
                 hasNoRunningTasks = _activeRequests.Count == 0;
-            }
 
-            if (hasNoRunningTasks)
-            {
-                _requestsAllFinishedSignal.Set();
+                if (hasNoRunningTasks)
+                {
+                    _requestsAllFinishedSignal.Set();
+                }
             }
 
             return response;
@@ -117,7 +126,9 @@ namespace OutputWebUtils
                 return string.Empty;
             }
 
-            var responseMessage = await DoRequestAsync(_client.PostAsync(endpoint, content, _cancellationTokenSource.Token));
+            // Each try sends its own copy of the body: the client may dispose a content it has sent.
+            var body = await content.ReadAsByteArrayAsync();
+            using var responseMessage = await DoRequestAsync(() => _client.PostAsync(endpoint, new ByteArrayContent(body) { Headers = { ContentType = content.Headers.ContentType } }, _cancellationTokenSource.Token));
 
             if (responseMessage?.IsSuccessStatusCode == true)
             {
@@ -134,7 +145,7 @@ namespace OutputWebUtils
                 return null;
             }
 
-            return await DoRequestAsync(_client.GetAsync(endpoint, _cancellationTokenSource.Token));
+            return await DoRequestAsync(() => _client.GetAsync(endpoint, _cancellationTokenSource.Token));
         }
 
         public async Task<string> SendGetRequestAsync(string endpoint)
@@ -147,7 +158,7 @@ namespace OutputWebUtils
             // A blank message stands in while the request runs; it is replaced by the failed
             // response, or null, if the request fails.
             LastHttpResponseMessageError = new HttpResponseMessage();
-            var responseMessage = await DoRequestAsync(_client.GetAsync(endpoint, _cancellationTokenSource.Token));
+            var responseMessage = await DoRequestAsync(() => _client.GetAsync(endpoint, _cancellationTokenSource.Token));
 
             if (responseMessage?.IsSuccessStatusCode == true)
             {
@@ -165,11 +176,14 @@ namespace OutputWebUtils
                 return string.Empty;
             }
 
-            // from and to are inclusive byte offsets of this chunk within total bytes.
-            var content = new ByteArrayContent(bytes);
-            content.Headers.ContentRange = new ContentRangeHeaderValue(from, to, total);
-
-            var responseMessage = await DoRequestAsync(_client.PutAsync(endpoint, content, _cancellationTokenSource.Token));
+            // from and to are inclusive byte offsets of this chunk within total bytes. Each try
+            // sends a content of its own.
+            using var responseMessage = await DoRequestAsync(() =>
+            {
+                var content = new ByteArrayContent(bytes);
+                content.Headers.ContentRange = new ContentRangeHeaderValue(from, to, total);
+                return _client.PutAsync(endpoint, content, _cancellationTokenSource.Token);
+            });
 
             if (responseMessage?.IsSuccessStatusCode == true)
             {
@@ -186,7 +200,7 @@ namespace OutputWebUtils
                 return;
             }
 
-            await DoRequestAsync(_client.DeleteAsync(endpoint, _cancellationTokenSource.Token));
+            (await DoRequestAsync(() => _client.DeleteAsync(endpoint, _cancellationTokenSource.Token)))?.Dispose();
         }
 
         public async Task<Stream> DownloadFileAsync(string endpoint, Int64 from, Int64 to)
@@ -196,11 +210,12 @@ namespace OutputWebUtils
                 return null;
             }
 
-            // The Range header is set on the shared client defaults, so concurrent requests made
-            // before it is cleared also carry it.
-            _client.DefaultRequestHeaders.Range = new RangeHeaderValue(Convert.ToInt64(from), Convert.ToInt64(to));
-            var responseMessage = await DoRequestAsync(_client.GetAsync(endpoint, _cancellationTokenSource.Token));
-            _client.DefaultRequestHeaders.Range = null;
+            // The Range header goes on this request alone, not on the shared client defaults, so
+            // concurrent requests do not carry it.
+            var responseMessage = await DoRequestAsync(() => _client.SendAsync(new HttpRequestMessage(HttpMethod.Get, endpoint)
+            {
+                Headers = { Range = new RangeHeaderValue(Convert.ToInt64(from), Convert.ToInt64(to)) }
+            }, _cancellationTokenSource.Token));
 
             if (responseMessage?.IsSuccessStatusCode == true)
             {

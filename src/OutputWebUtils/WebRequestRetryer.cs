@@ -35,19 +35,21 @@ namespace OutputWebUtils
             return await DoRequestAsync(async () => await request, cancelToken);
         }
 
-        private static async Task<HttpResponseMessage> DoRequestAsync(Func<Task<HttpResponseMessage>> request, CancellationToken cancelToken)
+        /// <summary>
+        /// Calls request for each try, so a failed request is sent again.
+        /// </summary>
+        public static async Task<HttpResponseMessage> DoRequestAsync(Func<Task<HttpResponseMessage>> request, CancellationToken cancelToken)
         {
-
+            // The id of the thread that started the request stands for it throughout: an await can
+            // resume on another thread.
+            var threadId = Environment.CurrentManagedThreadId;
             for (int count = 0; count < MaxRetries; count++)
             {
                 var isLastTry = count == MaxRetries - 1;
                 try
                 {
                     var message = await request();
-                    if (_masterThreadId == Environment.CurrentManagedThreadId)
-                    {
-                        _masterThreadId = -1; //reset after success
-                    }
+                    ReleasePrompt(threadId); //reset after success
                     return message;
                 }
                 catch (HttpRequestException)
@@ -55,8 +57,9 @@ namespace OutputWebUtils
                     if (!isLastTry)
                     {
                         // Delay doubles per attempt plus up to one second of jitter: count 2 waits
-                        // 4000 to 5000 ms.
-                        await Task.Delay((1 << count) * 1000 + new Random().Next(1001), cancelToken);//exponential back-off
+                        // 4000 to 5000 ms. WhenAny ends the wait on a cancel without throwing, so
+                        // the check below returns null.
+                        await Task.WhenAny(Task.Delay((1 << count) * 1000 + new Random().Next(1001), cancelToken));//exponential back-off
                     }
                 }
                 catch (TaskCanceledException)
@@ -64,7 +67,7 @@ namespace OutputWebUtils
                     //do not attempt again if user cancels out of flow
                     if (!cancelToken.IsCancellationRequested && !isLastTry)
                     {
-                        await Task.Delay((1 << count) * 1000 + new Random().Next(1001), cancelToken);//exponential back-off
+                        await Task.WhenAny(Task.Delay((1 << count) * 1000 + new Random().Next(1001), cancelToken));//exponential back-off
                     }
                 }
                 catch
@@ -81,15 +84,17 @@ namespace OutputWebUtils
 
                 if (isLastTry)
                 {
-                    ShowOrWaitForErrorMessageBox();
+                    ShowOrWaitForErrorMessageBox(threadId);
                     if (_shouldRetry)
                     {
-                        // The loop increment runs next, so a new cycle starts from count 1 and
-                        // holds four attempts, not five.
-                        count = 0; //restart the retry cycle
+                        // The loop increment runs next, so a new cycle starts from count 0 and
+                        // holds five attempts.
+                        count = -1; //restart the retry cycle
                     }
                     else
                     {
+                        // A No ends this request's hold on the prompt, so a later failure asks again.
+                        ReleasePrompt(threadId);
                         return null;
                     }
                 }
@@ -98,16 +103,30 @@ namespace OutputWebUtils
             return null;
         }
 
-        private static void ShowOrWaitForErrorMessageBox()
+        private static void ShowOrWaitForErrorMessageBox(int threadId)
         {
             lock (ThreadLock)
             {
                 // Only the owning thread, or the first thread when none owns it, shows the prompt;
                 // other threads read the last answer in _shouldRetry.
-                if (_masterThreadId == -1 || _masterThreadId == Environment.CurrentManagedThreadId)
+                if (_masterThreadId == -1 || _masterThreadId == threadId)
                 {
-                    _masterThreadId = Environment.CurrentManagedThreadId; //taking ownership of the prompt box
+                    _masterThreadId = threadId; //taking ownership of the prompt box
                     _shouldRetry = System.Windows.MessageBox.Show(_errorBody, _errorTitle, System.Windows.MessageBoxButton.YesNo) == System.Windows.MessageBoxResult.Yes;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Frees the prompt when the given thread owns it, under the lock the prompt is taken with.
+        /// </summary>
+        private static void ReleasePrompt(int threadId)
+        {
+            lock (ThreadLock)
+            {
+                if (_masterThreadId == threadId)
+                {
+                    _masterThreadId = -1;
                 }
             }
         }
