@@ -94,10 +94,10 @@ namespace OutputWebUtils
 
         private void StartListening()
         {
-
+            Socket listener = null;
             try
             {
-                var listener = new Socket(_ipEndPoint.Address.AddressFamily, SocketType.Stream, ProtocolType.IP);
+                listener = new Socket(_ipEndPoint.Address.AddressFamily, SocketType.Stream, ProtocolType.IP);
                 listener.Bind(_ipEndPoint);
                 listener.Listen(100);
 
@@ -132,7 +132,8 @@ namespace OutputWebUtils
             }
             catch (SocketException)
             {
-                // socket has been closed
+                // socket has been closed, or the port is taken and the listener is closed here
+                listener?.Close();
             }
             catch (ObjectDisposedException)
             {
@@ -272,7 +273,8 @@ namespace OutputWebUtils
             }
             catch (SocketException)
             {
-                // socket has been closed
+                // the browser closed the connection first; the worker is closed all the same
+                worker.Close();
             }
             catch (ObjectDisposedException)
             {
@@ -299,7 +301,7 @@ namespace OutputWebUtils
         {
             _acceptCallbackCompleteEvent.Dispose();
             _signInFinishedEvent.Dispose();
-            _cancelToken.Dispose();
+            _cancelToken?.Dispose();
         }
     }
 }
