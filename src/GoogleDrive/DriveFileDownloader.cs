@@ -119,7 +119,8 @@ namespace GoogleDrive
 
         private async Task<string> DownloadFileAsync(FileSystemFolderViewModel file)
         {
-            var downloader = new MediaDownloader(new DriveService(OAuthHelper.Instance.GetInitializer()));
+            using var driveService = new DriveService(OAuthHelper.Instance.GetInitializer());
+            var downloader = new MediaDownloader(driveService);
             downloader.ProgressChanged += (obj) =>
             {
                 // FileSizeAsDouble is -1 when Drive gave no size, which makes the percent negative
@@ -148,7 +149,14 @@ namespace GoogleDrive
             }
             catch
             {
-                return filePath;
+                // A cancelled download returns its path, so the caller deletes it and stops; any
+                // other failure gives no path and goes to the failure list.
+                if (_downloadCanceled.IsCancellationRequested)
+                {
+                    return filePath;
+                }
+                _failedFileNames.Add(file.Name);
+                return null;
             }
             finally
             {
