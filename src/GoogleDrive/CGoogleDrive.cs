@@ -182,9 +182,10 @@ namespace GoogleDrive
 
         public static bool AccountSignIn( bool autoclose )
         {
-            AccountForm signInForm = new AccountForm( autoclose );
-
-            signInForm.ShowDialog( CGoogleDrive.SnagitWindow );
+            using( AccountForm signInForm = new AccountForm( autoclose ) )
+            {
+                signInForm.ShowDialog( CGoogleDrive.SnagitWindow );
+            }
             return IsAuthenticated();
         }
 

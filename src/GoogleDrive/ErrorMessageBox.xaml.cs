@@ -11,7 +11,8 @@ namespace GoogleDrive
         private ErrorMessageBox(string title, string headerText, string subText, bool twoButtonMode, string secondButtonText)
         {
             InitializeComponent();
-            MessageBoxImage.Source = Imaging.CreateBitmapSourceFromHBitmap(SystemIcons.Exclamation.ToBitmap().GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            // Made from the shared system icon's handle, so no bitmap or GDI handle is left to free.
+            MessageBoxImage.Source = Imaging.CreateBitmapSourceFromHIcon(SystemIcons.Exclamation.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
             Title = title;
             HeaderLabel.Text = headerText;
             SubLabel.Text = subText;
