@@ -25,7 +25,8 @@ namespace OutputUtils
 			// for a boxed int has no effect.
 			Marshal.StructureToPtr(3, optionPtr, true);
 
-			NativeMethods.InternetSetOption(new WindowInteropHelper(window).Handle,
+			// A null handle sets the option for the whole process; a window handle is no WinINet handle.
+			NativeMethods.InternetSetOption(IntPtr.Zero,
 			81, optionPtr, sizeof(int));
 
 			// The option value is read during the call, so the buffer can be freed straight after.

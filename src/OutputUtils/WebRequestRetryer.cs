@@ -45,6 +45,9 @@ namespace OutputUtils
 		/// <returns>Http web request</returns>
 		public static async Task<HttpResponseMessage> DoRequestAsync(Func<Task<HttpResponseMessage>> request, CancellationToken cancelToken)
 		{
+			// The id of the thread that started the request stands for it throughout: an await
+			// can resume on another thread.
+			var threadId = Environment.CurrentManagedThreadId;
 			int count = 0;
 			// Resetting count to 0 after a Yes starts a fresh cycle, so the loop ends only on
 			// success, cancellation or a No.
@@ -55,13 +58,10 @@ namespace OutputUtils
 				{
 					var response = await request().ConfigureAwait(false);
 					// No exceptions means success, done!
-					// Clear master thread ID so that next time, user will be prompted in show method
-					if (_masterThreadId == Environment.CurrentManagedThreadId)
-					{
-						// Only the thread that showed the dialog clears this; other threads leave
-						// it as it is.
-						_masterThreadId = -1;
-					}
+					// Clear master thread ID so that next time, user will be prompted in show method.
+					// Only the request that showed the dialog clears this; other requests leave it
+					// as it is.
+					ReleasePrompt(threadId);
 
 					return response;
 				}
@@ -70,9 +70,9 @@ namespace OutputUtils
 					if (!isLastTry)
 					{
 						// Waits 2^count seconds plus up to one second of jitter: tries 0 to 3 wait
-						// 1, 2, 4 and 8 seconds plus jitter. A cancel during the wait throws out
-						// of this method rather than returning null.
-						await Task.Delay((1 << count) * 1000 + new Random().Next(1001), cancelToken);
+						// 1, 2, 4 and 8 seconds plus jitter. WhenAny ends the wait on a cancel
+						// without throwing, so the check below returns null.
+						await Task.WhenAny(Task.Delay((1 << count) * 1000 + new Random().Next(1001), cancelToken));
 					}
 				}
 				catch (TaskCanceledException)
@@ -82,7 +82,7 @@ namespace OutputUtils
 					// Ignore TaskCanceledException if thrown due to a user cancel, not a timeout.
 					if (!cancelToken.IsCancellationRequested && !isLastTry)
 					{
-						await Task.Delay((1 << count) * 1000 + new Random().Next(1001), cancelToken);
+						await Task.WhenAny(Task.Delay((1 << count) * 1000 + new Random().Next(1001), cancelToken));
 					}
 				}
 				catch
@@ -101,16 +101,19 @@ namespace OutputUtils
 				{
 					// Blocks the calling thread until the user answers, or until another thread's
 					// dialog closes.
-					ShowOrWaitForErrorMessageBox();
+					ShowOrWaitForErrorMessageBox(threadId);
 
 					// Another thread may have set the shared answer, so this reads that result
 					// instead of asking again.
 					if (_shouldRetry)
 					{
-						count = 0;
+						// The increment below makes the new cycle start from 0, with five tries.
+						count = -1;
 					}
 					else
 					{
+						// A No ends this request's hold on the dialog, so a later failure asks again.
+						ReleasePrompt(threadId);
 						return null;
 					}
 				}
@@ -127,19 +130,33 @@ namespace OutputUtils
 		/// and then proceed with the same result. Any threads that call after the result was determined will show
 		/// a new message box and a user will be able to determine a new result.
 		/// </summary>
-		private static void ShowOrWaitForErrorMessageBox()
+		private static void ShowOrWaitForErrorMessageBox(int threadId)
 		{
 			// LOCK, only one thread may be showing MessageBox at a time
 			lock (ThreadLock)
 			{
 				// Only show message box if it's the first one or the same thread as first one (nested call)
-				if (_masterThreadId == -1 || _masterThreadId == Environment.CurrentManagedThreadId)
+				if (_masterThreadId == -1 || _masterThreadId == threadId)
 				{
 					// Master will keep the same thread ID even if nested message box appears
-					_masterThreadId = Environment.CurrentManagedThreadId;
+					_masterThreadId = threadId;
 
 					// shouldRetryNext is used by all competing threads
 					_shouldRetry = MessageBox.Show(_errorBody, _errorTitle, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Frees the dialog when the given thread owns it, under the lock the dialog is taken with.
+		/// </summary>
+		private static void ReleasePrompt(int threadId)
+		{
+			lock (ThreadLock)
+			{
+				if (_masterThreadId == threadId)
+				{
+					_masterThreadId = -1;
 				}
 			}
 		}
