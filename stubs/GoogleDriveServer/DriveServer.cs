@@ -3,7 +3,8 @@
 // the token endpoint trades a code or a refresh token for a fresh access token, and userinfo gives
 // a fixed test address. Drive is a real small store in memory: list by parent and trashed, get,
 // folder insert, resumable upload, download with Range, permission insert. Drive calls need an
-// access token this server issued. Start: GoogleDriveServer.exe PORT (listens on 127.0.0.1).
+// access token this server issued; a test can have it cut off the next request to a path. Start:
+// GoogleDriveServer.exe PORT (listens on 127.0.0.1).
 using System;
 using System.Collections.Generic;
 using System.IO;
