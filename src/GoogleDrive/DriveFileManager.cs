@@ -16,7 +16,8 @@ namespace GoogleDrive
         /// <summary>
         /// Lists every non-trashed file matching the query and follows page tokens until none is
         /// left. An empty filter becomes just "trashed = false", and "'root' in parents" becomes
-        /// "'root' in parents and trashed = false".
+        /// "'root' in parents and trashed = false". A failed page throws, so a part of the list is
+        /// never taken for the whole.
         /// </summary>
         private static List<File> GetDriveFiles(string queryFilter = "")
         {
@@ -30,18 +31,9 @@ namespace GoogleDrive
             request.Q = queryFilter;
             do
             {
-                try
-                {
-                    var requestResult = RequestManager.DoRequest(request);
-                    files.AddRange(requestResult.Items);
-                    request.PageToken = requestResult.NextPageToken;
-                }
-                catch
-                {
-                    // A failed page throws, so a part of the list is never taken for the whole.
-                    request.PageToken = null;
-                    throw;
-                }
+                var requestResult = RequestManager.DoRequest(request);
+                files.AddRange(requestResult.Items);
+                request.PageToken = requestResult.NextPageToken;
             } while (!string.IsNullOrEmpty(request.PageToken));
 
             return files;
@@ -68,28 +60,20 @@ namespace GoogleDrive
         {
             var preferences = PreferencesManager.Preferences;
 
-            // Look for existing TechSmith folder
-            List<File> rootFiles;
+            string folderId = null;
             try
             {
-                rootFiles = GetDriveFiles("'root' in parents");
-            }
-            catch
-            {
-                // A failed lookup creates no folder, so an existing one is not doubled.
-                rootFiles = null;
-            }
-            var folderId = rootFiles?.FirstOrDefault(file => file.Title == "TechSmith" && file.MimeType == "application/vnd.google-apps.folder")?.Id;
+                // Look for existing TechSmith folder. A failed lookup throws past the creation, so
+                // an existing folder is not doubled.
+                folderId = GetDriveFiles("'root' in parents").FirstOrDefault(file => file.Title == "TechSmith" && file.MimeType == "application/vnd.google-apps.folder")?.Id;
 
-            // Create new TechSmith folder if one does not exist
-            if (rootFiles != null && string.IsNullOrEmpty(folderId))
-            {
-                try
+                // Create new TechSmith folder if one does not exist
+                if (string.IsNullOrEmpty(folderId))
                 {
                     folderId = CreateTechSmithFolder().Id;
                 }
-                catch { } // ignore this error here.
             }
+            catch { } // ignore this error here.
 
             // if have valid folder then we're done
             preferences.UploadFolderId = !string.IsNullOrEmpty(folderId) ? folderId : "0";

@@ -104,13 +104,10 @@ namespace OutputWebUtils
 
             var response = await request;
             
-            var hasNoRunningTasks = false;
             lock (_activeRequestsLock)
             {
                 _activeRequests.Remove(request);
-                hasNoRunningTasks = _activeRequests.Count == 0;
-
-                if (hasNoRunningTasks)
+                if (_activeRequests.Count == 0)
                 {
                     _requestsAllFinishedSignal.Set();
                 }
