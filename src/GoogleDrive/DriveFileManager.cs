@@ -65,7 +65,7 @@ namespace GoogleDrive
             {
                 // Look for existing TechSmith folder. A failed lookup throws past the creation, so
                 // an existing folder is not doubled.
-                folderId = GetDriveFiles("'root' in parents").FirstOrDefault(file => file.Title == "TechSmith" && file.MimeType == "application/vnd.google-apps.folder")?.Id;
+                folderId = GetDriveFiles("'root' in parents").FirstOrDefault(file => file.Title == "TechSmith" && file.MimeType == GoogleApiConstants.ApplicationVndGoogleAppsFolder)?.Id;
 
                 // Create new TechSmith folder if one does not exist
                 if (string.IsNullOrEmpty(folderId))
