@@ -65,7 +65,7 @@ namespace GoogleDrive
             {
                 // Look for existing TechSmith folder. A failed lookup throws past the creation, so
                 // an existing folder is not doubled.
-                folderId = GetDriveFiles("'root' in parents").FirstOrDefault(file => file.Title == "TechSmith" && file.MimeType == GoogleApiConstants.ApplicationVndGoogleAppsFolder)?.Id;
+                folderId = GetDriveFiles("'root' in parents").FirstOrDefault(file => file.Title == GoogleDriveOutput.TechSmithFolderName && file.MimeType == GoogleApiConstants.ApplicationVndGoogleAppsFolder)?.Id;
 
                 // Create new TechSmith folder if one does not exist
                 if (string.IsNullOrEmpty(folderId))
@@ -88,8 +88,8 @@ namespace GoogleDrive
             var driveService = new Google.Apis.Drive.v2.DriveService(initializer);
             var folder = new File()
             {
-                Title = "TechSmith",
-                MimeType = "application/vnd.google-apps.folder"
+                Title = GoogleDriveOutput.TechSmithFolderName,
+                MimeType = GoogleApiConstants.ApplicationVndGoogleAppsFolder
             };
 
             var request = driveService.Files.Insert(folder);
@@ -105,7 +105,7 @@ namespace GoogleDrive
             try
             {
                 var folder = GetFile(folderId);
-                return folder != null && folder.MimeType == "application/vnd.google-apps.folder";
+                return folder != null && folder.MimeType == GoogleApiConstants.ApplicationVndGoogleAppsFolder;
             }
             catch
             {
