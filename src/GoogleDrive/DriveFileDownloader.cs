@@ -121,11 +121,11 @@ namespace GoogleDrive
         {
             using var driveService = new DriveService(OAuthHelper.Instance.GetInitializer());
             var downloader = new MediaDownloader(driveService);
-            downloader.ProgressChanged += (obj) =>
+            downloader.ProgressChanged += (progress) =>
             {
                 // FileSizeAsDouble is -1 when Drive gave no size, which makes the percent negative
                 // and skips the update.
-                double percent = (double)obj.BytesDownloaded * 100 / (double)file.FileSizeAsDouble;
+                double percent = (double)progress.BytesDownloaded * 100 / file.FileSizeAsDouble;
                 if (percent >= 0 && percent <= 100)
                 {
                     // Progress comes on a download thread; the bar belongs to the UI thread.
@@ -172,14 +172,11 @@ namespace GoogleDrive
             {
                 // This has to run on the main application UI thread because it potentially
                 // involves UI creation.
-                string[] tempFileArray = tempFiles.ToArray();
-                string[] originalNameArray = originalFiles.ToArray();
-
                 try
                 {
                     // A COMException from the listener is swallowed so a failed hand-off does not
                     // crash the plugin.
-                    _listener.ImportComplete(tempFileArray, originalNameArray, tempFiles.Count > 0);
+                    _listener.ImportComplete(tempFiles.ToArray(), originalFiles.ToArray(), tempFiles.Count > 0);
                 }
                 catch (COMException)
                 {
