@@ -211,7 +211,7 @@ namespace OutputWebUtils
             // concurrent requests do not carry it.
             var responseMessage = await DoRequestAsync(() => _client.SendAsync(new HttpRequestMessage(HttpMethod.Get, endpoint)
             {
-                Headers = { Range = new RangeHeaderValue(Convert.ToInt64(from), Convert.ToInt64(to)) }
+                Headers = { Range = new RangeHeaderValue(from, to) }
             }, _cancellationTokenSource.Token));
 
             if (responseMessage?.IsSuccessStatusCode == true)
