@@ -93,12 +93,10 @@ namespace OutputUtils
 
 		public static string GetProductVersion()
 		{
-			var process = Process.GetCurrentProcess();
-			var module = process.MainModule;
+			var module = Process.GetCurrentProcess().MainModule;
 			if (module == null) return string.Empty;
 			// Throws when ProductVersion is not a parseable version string.
-			var fileVersionInfo = new Version(module.FileVersionInfo.ProductVersion);
-			return fileVersionInfo.ToString(3);
+			return new Version(module.FileVersionInfo.ProductVersion).ToString(3);
 		}
 	}
 }
