@@ -109,11 +109,11 @@ namespace GoogleDrive
                 folderName = Properties.Resources.ROOT_FOLDER_NAME;
             }
 
-            Dispatcher.Invoke(new Action(() =>
+            Dispatcher.Invoke(() =>
                                   {
                                       OkButton.IsEnabled = true;
                                       FileNameLabel.Content = folderName;
-                                  }));
+                                  });
         }
 
         private void GetUploadFolderInfo()
@@ -121,7 +121,7 @@ namespace GoogleDrive
             // The lookup runs on the background thread, and only the result is marshalled back; a
             // null result means the saved folder could not be found.
             var folder = DriveFileManager.GetFile(_uploadFolderId);
-            Dispatcher.Invoke(new Action(() =>
+            Dispatcher.Invoke(() =>
                                   {
                                       if (folder != null)
                                           FileNameLabel.Content = folder.Title;
@@ -134,7 +134,7 @@ namespace GoogleDrive
                                           FileNameLabel.Content = Properties.Resources.ROOT_FOLDER_NAME;
                                       }
                                       OkButton.IsEnabled = true;
-                                  }));
+                                  });
         }
 
         private void SetPrivacyRadioButton()
@@ -236,7 +236,7 @@ namespace GoogleDrive
         {
             // The popup opens only while the text box is empty, and closes as soon as text is
             // entered.
-            EmptyFileNamePopup.IsOpen = sender is TextBox && string.IsNullOrEmpty((sender as TextBox).Text);
+            EmptyFileNamePopup.IsOpen = sender is TextBox textBox && string.IsNullOrEmpty(textBox.Text);
         }
 
         private void EmptyFileNamePopupOnOpened(object sender, EventArgs e)
@@ -251,7 +251,7 @@ namespace GoogleDrive
 
         private void EmptyFileNamePopupTimeout(object sender, ElapsedEventArgs e)
         {
-            Dispatcher.Invoke(new Action(() => EmptyFileNamePopup.IsOpen = false));
+            Dispatcher.Invoke(() => EmptyFileNamePopup.IsOpen = false);
             _popupTimer.Stop();            
         }
 
