@@ -54,8 +54,7 @@ namespace GoogleDrive
         {
             //if google doc get extension from ExportLinks field
 
-            var mimeType = file.MimeType;
-            switch (mimeType)
+            switch (file.MimeType)
             {
                 case GoogleApiConstants.MimeTypeGif:
                 case GoogleApiConstants.MimeTypePng:
