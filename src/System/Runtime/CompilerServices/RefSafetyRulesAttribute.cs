@@ -8,9 +8,9 @@ namespace System.Runtime.CompilerServices
 		/// </summary>
 		public readonly int Version;
 
-		public RefSafetyRulesAttribute(int d)
+		public RefSafetyRulesAttribute(int version)
 		{
-			Version = d;
+			Version = version;
 		}
 	}
 }
