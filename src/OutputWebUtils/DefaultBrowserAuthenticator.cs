@@ -193,9 +193,9 @@ namespace OutputWebUtils
                 // is cut short.
                 int read = worker.EndReceive(ar);
 
-                var responseString = Encoding.UTF8.GetString(bundle.ReceiveBuffer, 0, read);
+                var requestText = Encoding.UTF8.GetString(bundle.ReceiveBuffer, 0, read);
 
-                AuthParams = FormatBuffer(responseString);
+                AuthParams = GetRequestTarget(requestText);
 
                 if (SignInSuccess)
                 {
@@ -222,7 +222,7 @@ namespace OutputWebUtils
         /// Returns the request target from a GET request line, for example "/?code=abc" from "GET
         /// /?code=abc HTTP/1.1", and an empty string for anything else.
         /// </summary>
-        private static string FormatBuffer(string buffer)
+        private static string GetRequestTarget(string buffer)
         {
             // Splits on Environment.NewLine, which is "\r\n" on Windows and matches HTTP line
             // endings.
