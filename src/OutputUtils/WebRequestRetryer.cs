@@ -141,7 +141,7 @@ namespace OutputUtils
 					// Master will keep the same thread ID even if nested message box appears
 					_masterThreadId = threadId;
 
-					// shouldRetryNext is used by all competing threads
+					// _shouldRetry is used by all competing threads
 					_shouldRetry = MessageBox.Show(_errorBody, _errorTitle, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
 				}
 			}
