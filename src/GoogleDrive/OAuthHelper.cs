@@ -22,13 +22,16 @@ namespace GoogleDrive
         // set it here to sign in against Google's own endpoints.
         private const string ClientId = "";
         private const string ClientSecret = "";
+
+        // What the browser's callback carries the authorization code after.
+        private const string CodeMarker = "code=";
         private const string Scopes = "https://www.googleapis.com/auth/drive https://www.googleapis.com/auth/userinfo.email";
 
         private static OAuthHelper _instance;
         public static OAuthHelper Instance => _instance ?? (_instance = new OAuthHelper());
 
         // One listener for the browser's callback: a new sign-in cancels one still waiting.
-        private readonly DefaultBrowserAuthenticator _authenticator = new DefaultBrowserAuthenticator("code=", Resources.SIGNIN_RESPONSE_HTML, Resources.ERROR_RESPONSE_HTML);
+        private readonly DefaultBrowserAuthenticator _authenticator = new DefaultBrowserAuthenticator(CodeMarker, Resources.SIGNIN_RESPONSE_HTML, Resources.ERROR_RESPONSE_HTML);
         private string _refreshToken;
         private string _accessToken;
         private DateTime _accessTokenExpiresUtc;
@@ -87,7 +90,7 @@ namespace GoogleDrive
         /// </summary>
         internal async Task<bool> CompleteSignInAsync(string authParams, string redirectUrl)
         {
-            var code = authParams.Substring(authParams.IndexOf("code=", StringComparison.Ordinal) + "code=".Length).Split('&')[0];
+            var code = authParams.Substring(authParams.IndexOf(CodeMarker, StringComparison.Ordinal) + CodeMarker.Length).Split('&')[0];
             var tokens = await RequestTokensAsync(new Dictionary<string, string>
             {
                 ["grant_type"] = "authorization_code",
