@@ -95,7 +95,7 @@ namespace GoogleDrive.Tests
 
             // The code exchange is sent again after a network failure.
             TestDrive.Server.DropNextRequestTo = "token";
-            Assert.True(TestDrive.CompleteSignIn("http://127.0.0.1:8080/"));
+            Assert.True(TestDrive.CompleteSignIn());
             OAuthHelper.Instance.SaveStateToPreferences();
             PreferencesManager.Read();
             Assert.True(OAuthHelper.Instance.IsAuthenticated);

@@ -149,7 +149,7 @@ namespace GoogleDrive.Tests
         [Fact]
         public void SignIn_CodeTheServerDidNotIssueIsRefused()
         {
-            Assert.False(TestDrive.CompleteSignIn("http://127.0.0.1:8080/", "/?code=not-issued"));
+            Assert.False(TestDrive.CompleteSignIn("/?code=not-issued"));
         }
 
         [Fact]

@@ -39,17 +39,17 @@ namespace GoogleDrive.Tests
         {
             Environment.SetEnvironmentVariable("GOOGLE_API_ROOT", (server ?? Server).Root);
             PreferencesManager.Initialize(NewDirectory());
-            Assert.True(CompleteSignIn(RedirectUrl));
+            Assert.True(CompleteSignIn());
             OAuthHelper.Instance.SaveStateToPreferences();
         }
 
         /// <summary>Does the browser's part: opens the sign-in page and hands its redirect to the plug-in.</summary>
-        public static bool CompleteSignIn(string redirectUrl, string authParams = null)
+        public static bool CompleteSignIn(string authParams = null)
         {
             using (var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
             {
-                var redirect = browser.GetAsync(OAuthHelper.GetAuthorizationUrl(redirectUrl)).Result.Headers.Location;
-                return OAuthHelper.Instance.CompleteSignInAsync(authParams ?? redirect.PathAndQuery, redirectUrl).Result;
+                var redirect = browser.GetAsync(OAuthHelper.GetAuthorizationUrl(RedirectUrl)).Result.Headers.Location;
+                return OAuthHelper.Instance.CompleteSignInAsync(authParams ?? redirect.PathAndQuery, RedirectUrl).Result;
             }
         }
 
